@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
+using Microsoft.AspNetCore.Builder;
 using PelnoTia;
 using Xunit;
 
@@ -43,10 +46,14 @@ public class TestApp
         return settings;
     }
 
-    public static void Click(Window window, Control button)
+    public static void Click(Control button)
     {
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
+
+    public static Button ButtonWithText(Control root, string text) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == text ||
+            b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
 
     public static T Find<T>(Control root, string name) where T : Control => root.FindControl<T>(name)!;
 
@@ -61,5 +68,21 @@ public class TestApp
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
+    }
+
+    // Заглушка бэкенда из stubs/ на свободном порту с копией её данных; Config.ApiUrl указывает на неё
+    public static async Task<(WebApplication Server, string Data)> StartServer()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "pelnotia-tests", Guid.NewGuid().ToString("N"), "data");
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data"), "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "data"), file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        var server = StubServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", data });
+        await server.StartAsync();
+        Config.ApiUrl = server.Urls.First();
+        return (server, data);
     }
 }
