@@ -980,6 +980,7 @@ namespace PelnoTia
                     _minecraftProcess.BeginErrorReadLine();
 
                     await AppendLogAsync("Minecraft успешно запущен!");
+                    _isLaunching = false;
                 }
             }
             catch (Exception ex)
