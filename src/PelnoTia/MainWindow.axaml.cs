@@ -35,6 +35,7 @@ namespace PelnoTia
         private readonly ServerApiService _apiService = new(Config.ApiUrl + "/api/servers");
         public ObservableCollection<ServerInfo> Servers { get; set; } = new();
         private bool _isLaunching;
+        private static readonly object _logLock = new();
 
         public MainWindow()
         {
@@ -67,7 +68,7 @@ namespace PelnoTia
                 var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {text}{Environment.NewLine}";
 
                 Console.WriteLine(line);
-                await File.AppendAllTextAsync(logFile, line);
+                lock (_logLock) File.AppendAllText(logFile, line);
             }
             catch (Exception ex)
             {
@@ -1271,7 +1272,7 @@ namespace PelnoTia
         }
         private void SettingsView_CloseRequested(object? sender, EventArgs e)
         {
-            _settings = SettingsService.Load();
+            _accountSettings = AppSettings.Load();
 
             SettingsContainer.IsVisible = false;
             SettingsContainer.Content = null;

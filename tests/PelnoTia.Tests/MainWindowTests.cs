@@ -16,7 +16,7 @@ namespace PelnoTia.Tests;
 
 public class MainWindowTests
 {
-    private static async Task<MainWindow> OpenMainWindow()
+    public static async Task<MainWindow> OpenMainWindow()
     {
         var window = new MainWindow();
         window.Show();
@@ -24,7 +24,7 @@ public class MainWindowTests
         return window;
     }
 
-    private static void ClickCard(MainWindow window, int index)
+    public static void ClickCard(MainWindow window, int index)
     {
         var card = (Control)Find<StackPanel>(window, "ServersPanel").Children[index];
         var point = card.TranslatePoint(new Point(100, 40), window)!.Value;
@@ -36,7 +36,7 @@ public class MainWindowTests
         File.ReadAllText(Path.Combine(settings.LauncherFolder, "logs", "launcher.log"));
 
     // Нажимает «ИГРАТЬ» и ждёт, пока заглушка java.exe отработает; возвращает её аргументы
-    private static async Task<string[]> Launch(MainWindow window, AppSettings settings, string modPack)
+    public static async Task<string[]> Launch(MainWindow window, AppSettings settings, string modPack)
     {
         string argsFile = Path.Combine(settings.LauncherFolder, "clients", modPack, "java_args.txt");
         if (File.Exists(argsFile))
@@ -119,7 +119,7 @@ public class MainWindowTests
         Assert.Equal("cpw.mods.bootstraplauncher.BootstrapLauncher", args[Array.IndexOf(args, "-cp") + 2]);
         Assert.DoesNotContain("--fullscreen", args);
         Assert.DoesNotContain("--server", args);
-        Assert.Contains("[Minecraft] java ", Log(settings));
+        await WaitUntil(() => Log(settings).Contains("[Minecraft] java "));
     }
 
     [AvaloniaFact]
@@ -141,28 +141,5 @@ public class MainWindowTests
         await Launch(window, settings, "forge");
         Assert.Contains("Файл повреждён или изменён: " + jar, Log(settings));
         Assert.Equal(File.ReadAllText(Path.Combine(data, "clients", "forge", "versions", "1.20.1", "1.20.1.jar")), File.ReadAllText(jar));
-    }
-
-    [AvaloniaFact]
-    public async Task Launch_UsesSavedRamFullscreenAndAutoConnect()
-    {
-        var (server, _) = await StartServer();
-        await using var _server = server;
-        var settings = FreshSettings("Steve");
-        settings.RamMb = 2048;
-        settings.Fullscreen = true;
-        settings.AutoConnect = true;
-        settings.Save();
-        var window = await OpenMainWindow();
-        ClickCard(window, 0);
-        await WaitUntil(() => window.SelectedServer != null);
-
-        var args = await Launch(window, settings, "classic");
-
-        Assert.True(File.Exists(Path.Combine(settings.LauncherFolder, "java", "java8", "bin", "java.exe")));
-        Assert.Contains("-Xmx2048M", args);
-        Assert.Equal(new[] { "--fullscreen", "--server", "127.0.0.1", "--port", "25565" }, args[^5..]);
-        // библиотека, названная только по имени Maven, тоже в classpath
-        Assert.Contains(Path.Combine("org", "lwjgl", "lwjgl", "3.2.2", "lwjgl-3.2.2.jar"), args[Array.IndexOf(args, "-cp") + 1]);
     }
 }
