@@ -11,7 +11,6 @@ using Avalonia.LogicalTree;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.Builder;
-using PelnoTia;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(PelnoTia.Tests.TestApp))]
@@ -73,10 +72,11 @@ public class TestApp
     // Заглушка бэкенда из stubs/ на свободном порту с копией её данных; Config.ApiUrl указывает на неё
     public static async Task<(WebApplication Server, string Data)> StartServer()
     {
+        string source = Path.Combine(AppContext.BaseDirectory, "data");
         string data = Path.Combine(Path.GetTempPath(), "pelnotia-tests", Guid.NewGuid().ToString("N"), "data");
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data"), "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
-            string copy = Path.Combine(data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "data"), file));
+            string copy = Path.Combine(data, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
             File.Copy(file, copy);
         }
