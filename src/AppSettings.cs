@@ -10,7 +10,7 @@ namespace PelnoTia
             Path.Combine(AppContext.BaseDirectory, "app_settings.json");
 
         private static readonly string DefaultLauncherFolder =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".zalvenex");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), ".zalvenex");
 
         public string Nickname { get; set; } = "";
         public string Token { get; set; } = "";
