@@ -87,7 +87,7 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task Play_DownloadsJavaAndClientThenStartsJava()
     {
-        var (server, data) = await StartServer();
+        var (server, _) = await StartServer();
         await using var _server = server;
         var settings = FreshSettings("Steve");
         var window = await OpenMainWindow();
