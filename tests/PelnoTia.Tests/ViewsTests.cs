@@ -93,8 +93,8 @@ public class ViewsTests
             Click(ButtonWithText(window, "НАШ САЙТ"));
             Click(ButtonWithText(window, "УЗНАТЬ ПОДРОБНЕЕ"));
             await WaitUntil(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 4);
-            Assert.Equal(new[] { "https://t.me/example_channel", "https://discord.gg/example", "https://site.example", "https://site.example" },
-                File.ReadAllLines(opened).OrderBy(l => l.Contains("site")));
+            Assert.Equal(new[] { "https://t.me/example_channel", "https://discord.gg/example", "https://site.example", "https://site.example" }.Order(),
+                File.ReadAllLines(opened).Order());
 
             // открывателя нет: ошибка в журнале
             Environment.SetEnvironmentVariable("PATH", Path.Combine(bin, "empty"));
