@@ -56,6 +56,9 @@ public partial class SettingsView : UserControl
         _settings.Fullscreen = false;
         _settings.AutoConnect = false;
         _settings.Save();
+        RamSlider.Value = _settings.RamMb;
+        FullScreen.IsChecked = _settings.Fullscreen;
+        AutoJoin.IsChecked = _settings.AutoConnect;
     }
     private async void ChooseFolder_Click(object? sender, RoutedEventArgs e)
     {

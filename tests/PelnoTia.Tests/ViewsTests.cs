@@ -51,7 +51,9 @@ public class ViewsTests
         Assert.Contains(Path.Combine("org", "lwjgl", "lwjgl", "3.2.2", "lwjgl-3.2.2.jar"), args[Array.IndexOf(args, "-cp") + 1]);
 
         Click(Find<Button>(window, "SettingsButton"));
-        Click(ButtonWithText((SettingsView)container.Content!, "Сбросить настройки"));
+        view = (SettingsView)container.Content!;
+        Click(ButtonWithText(view, "Сбросить настройки"));
+        Click(ButtonWithText(view, "СОХРАНИТЬ"));
         var reset = AppSettings.Load();
         Assert.Equal((4096, false, false), (reset.RamMb, reset.Fullscreen, reset.AutoConnect));
     }
