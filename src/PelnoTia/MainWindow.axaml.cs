@@ -421,11 +421,18 @@ namespace PelnoTia
 
                 if (Directory.Exists(serverGameDir))
                 {
+                    // Удаляем только папки, которые приходят с клиентом: миры, скриншоты и настройки игрока остаются
                     await Task.Run(() =>
                     {
-                        Directory.Delete(
-                            serverGameDir,
-                            true);
+                        foreach (var clientDir in hashes.Keys
+                            .Select(k => Path.Combine(serverGameDir, GetLocalFilePath(k, "").Split(Path.DirectorySeparatorChar)[0]))
+                            .Distinct()
+                            .Where(Directory.Exists))
+                        {
+                            Directory.Delete(
+                                clientDir,
+                                true);
+                        }
                     });
                 }
 
@@ -879,7 +886,7 @@ namespace PelnoTia
 
                         if (rawArg.Contains("${classpath}", StringComparison.Ordinal))
                         {
-                            typedJvmParams.Add(rawArg.Replace("${classpath}", classpath));
+                            typedJvmParams.Add(rawArg.Replace("${classpath}", "\"" + classpath + "\""));
                             hasClasspathArg = true;
                             continue;
                         }
@@ -888,7 +895,13 @@ namespace PelnoTia
                             continue;
                         if (rawArg.Contains(mainClass, StringComparison.Ordinal))
                             continue;
-                        typedJvmParams.Add(rawArg.Trim());
+                        typedJvmParams.Add(rawArg.Trim()
+                            .Replace("${natives_directory}", "\"" + nativesDir + "\"")
+                            .Replace("${library_directory}", "\"" + librariesDir + "\"")
+                            .Replace("${classpath_separator}", Path.PathSeparator.ToString())
+                            .Replace("${version_name}", profileVersion)
+                            .Replace("${launcher_name}", "minecraft")
+                            .Replace("${launcher_version}", "2.1.0"));
                     }
 
                     if (!hasClasspathArg)
@@ -970,6 +983,7 @@ namespace PelnoTia
                     {
                         _minecraftProcess = null;
                         _isLaunching = false;
+                        ((Process)s!).Dispose();
                         Dispatcher.UIThread.Post(async () =>
                         {
                             await AppendLogAsync("Minecraft завершён.");
@@ -1242,7 +1256,7 @@ namespace PelnoTia
         
         private async void LaunchButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            await StartMinecraft(_accountSettings.Nickname, _accountSettings.RamMb.ToString());
+            await StartMinecraft(_accountSettings.Nickname ?? PlayerNickname, _accountSettings.RamMb.ToString());
         }
 
         private void TitleBar_PointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)

@@ -138,8 +138,36 @@ public class MainWindowTests
 
         string jar = Path.Combine(settings.LauncherFolder, "clients", "forge", "versions", "1.20.1", "1.20.1.jar");
         File.WriteAllText(jar, "changed");
+        // мир игрока не входит в клиент и переживает новое скачивание
+        string world = Path.Combine(settings.LauncherFolder, "clients", "forge", "saves", "Мир", "level.dat");
+        Directory.CreateDirectory(Path.GetDirectoryName(world)!);
+        File.WriteAllText(world, "world");
         await Launch(window, settings, "forge");
         Assert.Contains("Файл повреждён или изменён: " + jar, Log(settings));
         Assert.Equal(File.ReadAllText(Path.Combine(data, "clients", "forge", "versions", "1.20.1", "1.20.1.jar")), File.ReadAllText(jar));
+        Assert.Equal("world", File.ReadAllText(world));
+    }
+
+    [AvaloniaFact]
+    public async Task Play_FillsProfileJvmArgumentsInFolderWithSpacesAndUsesDefaultNickname()
+    {
+        var (server, data) = await StartServer();
+        await using var _server = server;
+        string profile = Path.Combine(data, "clients", "forge", "versions", "1.20.1-forge", "1.20.1-forge.json");
+        File.WriteAllText(profile, File.ReadAllText(profile).Replace("\"libraries\"", "\"arguments\": { \"jvm\": [" +
+            "\"-Djava.library.path=${natives_directory}\", \"-Dminecraft.launcher.brand=${launcher_name}\", \"-cp\", \"${classpath}\"] },\n  \"libraries\""));
+        var settings = FreshSettings(null!);
+        settings.LauncherFolder = Path.Combine(settings.LauncherFolder, "Zalve Nex");
+        settings.Save();
+        var window = await OpenMainWindow();
+        ClickCard(window, 1);
+        await WaitUntil(() => window.SelectedServer != null);
+
+        var args = await Launch(window, settings, "forge");
+        string client = Path.Combine(settings.LauncherFolder, "clients", "forge");
+        Assert.Equal("Игрок", args[Array.IndexOf(args, "--username") + 1]);
+        Assert.Equal(3, args[Array.IndexOf(args, "-cp") + 1].Split(Path.PathSeparator).Length);
+        Assert.Equal("-Djava.library.path=" + Path.Combine(client, "natives"), args.Last(a => a.StartsWith("-Djava.library.path=")));
+        Assert.DoesNotContain(args, a => a.Contains("${"));
     }
 }
