@@ -91,7 +91,7 @@ namespace PelnoTia
 
                 if (response.IsSuccessStatusCode)
                 {
-                    string message = jsonResult.GetProperty("message").GetString() ?? "Успешный вход";
+                    string message = (jsonResult.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null) ?? "Успешный вход";
                     var settings = AppSettings.Load();
                     settings.Nickname = nickname;
                     settings.Save();
@@ -101,7 +101,7 @@ namespace PelnoTia
                 }
                 else
                 {
-                    string error = jsonResult.GetProperty("error").GetString() ?? "Ошибка входа";
+                    string error = (jsonResult.TryGetProperty("error", out var errorElement) ? errorElement.GetString() : null) ?? "Ошибка входа";
                     await ShowNotification("❌ " + error, 2000);
                 }
             }

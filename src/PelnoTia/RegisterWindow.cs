@@ -55,14 +55,14 @@ namespace PelnoTia
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var successMessage = responseJson.GetProperty("message").GetString() ?? "Регистрация успешна";
+                    var successMessage = (responseJson.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null) ?? "Регистрация успешна";
                     await ShowNotification($"✅ {successMessage}", 2000);
                     
                     OpenLoginWindow(null, null);
                 }
                 else
                 {
-                    var errorMessage = responseJson.GetProperty("error").GetString() ?? "Ошибка регистрации";
+                    var errorMessage = (responseJson.TryGetProperty("error", out var errorElement) ? errorElement.GetString() : null) ?? "Ошибка регистрации";
                     await ShowNotification($"❌ {errorMessage}", 2000);
                 }
             }
