@@ -268,7 +268,7 @@ namespace PelnoTia
             using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();
 
-            long total = response.Content.Headers.ContentLength ?? 1;
+            long total = response.Content.Headers.ContentLength ?? -1;
             long downloaded = 0;
 
             await UpdateStatusAsync(statusText, 0);
@@ -284,7 +284,7 @@ namespace PelnoTia
                 await outputStream.WriteAsync(buffer, 0, read, token);
                 downloaded += read;
 
-                double progress = (double)downloaded / total * 100;
+                double progress = total > 0 ? (double)downloaded / total * 100 : 0;
                 await UpdateStatusAsync(statusText, progress);
             }
 
