@@ -82,13 +82,13 @@ namespace PelnoTia
         {
             NotificationText.Text = message;
 
-            var animation = new Animation
+            var showAnimation = new Animation
             {
                 Duration = TimeSpan.FromMilliseconds(300),
                 FillMode = FillMode.Forward
             };
 
-            animation.Children.Add(new KeyFrame
+            showAnimation.Children.Add(new KeyFrame
             {
                 Cue = new Cue(0.0),
                 Setters =
@@ -97,7 +97,7 @@ namespace PelnoTia
             new Setter(TranslateTransform.YProperty, -50.0)
         }
             });
-            animation.Children.Add(new KeyFrame
+            showAnimation.Children.Add(new KeyFrame
             {
                 Cue = new Cue(1.0),
                 Setters =
@@ -106,16 +106,16 @@ namespace PelnoTia
             new Setter(TranslateTransform.YProperty, 10.0)
         }
             });
-            await animation.RunAsync(NotificationBar);
+            await showAnimation.RunAsync(NotificationBar);
 
             await Task.Delay(durationMs);
-            var animation2 = new Animation
+            var hideAnimation = new Animation
             {
                 Duration = TimeSpan.FromMilliseconds(300),
                 FillMode = FillMode.Forward
             };
 
-            animation2.Children.Add(new KeyFrame
+            hideAnimation.Children.Add(new KeyFrame
             {
                 Cue = new Cue(0),
                 Setters =
@@ -124,7 +124,7 @@ namespace PelnoTia
             new Setter(TranslateTransform.YProperty, 10.0)
         }
             });
-            animation2.Children.Add(new KeyFrame
+            hideAnimation.Children.Add(new KeyFrame
             {
                 Cue = new Cue(1.0),
                 Setters =
@@ -134,7 +134,7 @@ namespace PelnoTia
         }
             });
 
-            await animation2.RunAsync(NotificationBar);
+            await hideAnimation.RunAsync(NotificationBar);
         }
 
 
